@@ -379,6 +379,10 @@ namespace Submitter_COI_Requests
             }
         }
         // ================================================================================================
+        private void cbSubmitterType_SelectionChanged(object sender, SelectionChangedEventArgs e) {
+            tbSubmitterTypeValue.Text = (string)((ComboBoxItem)cbSubmitterType.SelectedItem).Tag;
+        }
+        // ================================================================================================
 
         private void btnNewSubmitterRequest_Click(object sender, RoutedEventArgs e) {
             createNewSubmitterRequest();
