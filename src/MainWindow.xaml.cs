@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Net;
 using System.Net.Mail;
@@ -24,7 +25,7 @@ namespace Submitter_COI_Requests
 
         // ================================================================================================
         public static string getHost() {
-            return "apex-tst.example";
+            return ConfigurationManager.AppSettings["ApexHost"];
         }
         public static string GetSalt(string srcUserName)
         {
