@@ -162,6 +162,10 @@ namespace Submitter_COI_Requests
                 } else {
                     strPath = tbCOIFile.Text;
                 }
+                if (!File.Exists(strPath)) {
+                    MessageBox.Show("The " + strDocType + " file was not found: " + strPath);
+                    return;
+                }
 
                 var TheFileData = File.ReadAllBytes(strPath);
 
@@ -184,7 +188,7 @@ namespace Submitter_COI_Requests
             }
         }
         // ================================================================================================
-        private void createNewSubmitterRequest() {
+        private bool createNewSubmitterRequest() {
 
             string strRequestID = "0";
             RestClient client = null;
@@ -271,8 +275,10 @@ namespace Submitter_COI_Requests
 
                     //Fill the request ID for use in other operations
                     tbRequestID.Text = strRequestID;
+                    return true;
                 }
             }
+            return false;
         }
         // ================================================================================================
         private void updateMOUCOIRequest() {
@@ -386,7 +392,10 @@ namespace Submitter_COI_Requests
         // ================================================================================================
 
         private void btnNewSubmitterRequest_Click(object sender, RoutedEventArgs e) {
-            createNewSubmitterRequest();
+            if (!createNewSubmitterRequest()) {
+                MessageBox.Show("The submitter request was not created.");
+                return;
+            }
 
             sendPDFFile("MOU");
 
