@@ -1,4 +1,4 @@
-namespace Submitter_COI_Reqests
+namespace Submitter_COI_Requests
 {
     using System.Windows;
     using System.Windows.Controls;
