@@ -36,7 +36,7 @@ namespace Submitter_COI_Requests
             RestRequest request = null;
             IRestResponse response = null;
 
-            string Status = null;
+            string strSalt = null;
             string BaseURL = "https://" + getHost() + "/APEX/Service/APEXPublicServer.svc/user/" + srcUserName + "/salt";
 
             client = new RestClient(BaseURL);
@@ -49,12 +49,12 @@ namespace Submitter_COI_Requests
             if (response.IsSuccessful)
             {
                 dynamic r = JsonConvert.DeserializeObject<dynamic>(response.Content);
-                Status = r.salt;
+                strSalt = r.salt;
             }
 
             //====================================
 
-            return Status;
+            return strSalt;
         }
         // ================================================================================================
         public static string HashPassword(string srcPassword, string srcSalt)
