@@ -370,14 +370,10 @@ namespace Submitter_COI_Requests
                     //=======================================================
 
                     if (cbUpdateMOU.IsChecked == true) {
-                        for (int i = 0; i < 1; i++) {
-                            sendPDFFile("MOURequest");
-                        }
+                        sendPDFFile("MOURequest");
                     }
                     if (cbUpdateCOI.IsChecked == true) {
-                        for (int i = 0; i < 1; i++) {
-                            sendPDFFile("COIRequest");
-                        }
+                        sendPDFFile("COIRequest");
                     }
 
 
