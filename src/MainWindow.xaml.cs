@@ -61,7 +61,6 @@ namespace Submitter_COI_Requests
         {
             string strPasswordSalt = "";
 
-            byte[] SrcHash;
             string TheResult = "";
 
             //Get salted password
@@ -125,7 +124,7 @@ namespace Submitter_COI_Requests
             //====================================
 
             string SaltPassword = GetSalt(tbUserName.Text);
-            string plainPassword = tbPassword.Password.ToString();
+            string plainPassword = tbPassword.Password;
 
             string hashedPassword = HashPassword(plainPassword, SaltPassword);
             //Combine user name and hashed password in required format        
@@ -139,7 +138,7 @@ namespace Submitter_COI_Requests
             request = new RestRequest(Method.POST);
             request.AddHeader("Cache-Control", "no-cache");
             request.AddHeader("Content-Type", "application/json");
-            request.AddParameter("Login", @Login, ParameterType.RequestBody);
+            request.AddParameter("Login", Login, ParameterType.RequestBody);
 
             response = client.Execute(request);
 
@@ -201,7 +200,7 @@ namespace Submitter_COI_Requests
             //====================================
 
             string SaltPassword = GetSalt(tbUserName.Text);
-            string plainPassword = tbPassword.Password.ToString();
+            string plainPassword = tbPassword.Password;
 
             string hashedPassword = HashPassword(plainPassword, SaltPassword);
             //Combine user name and hashed password in required format        
@@ -215,7 +214,7 @@ namespace Submitter_COI_Requests
             request = new RestRequest(Method.POST);
             request.AddHeader("Cache-Control", "no-cache");
             request.AddHeader("Content-Type", "application/json");
-            request.AddParameter("Login", @Login, ParameterType.RequestBody);
+            request.AddParameter("Login", Login, ParameterType.RequestBody);
 
             response = client.Execute(request);
 
@@ -294,7 +293,7 @@ namespace Submitter_COI_Requests
             //====================================
 
             string SaltPassword = GetSalt(tbUserName.Text);
-            string plainPassword = tbPassword.Password.ToString();
+            string plainPassword = tbPassword.Password;
 
             string hashedPassword = HashPassword(plainPassword, SaltPassword);
             //Combine user name and hashed password in required format        
@@ -309,7 +308,7 @@ namespace Submitter_COI_Requests
             request = new RestRequest(Method.POST);
             request.AddHeader("Cache-Control", "no-cache");
             request.AddHeader("Content-Type", "application/json");
-            request.AddParameter("Login", @Login, ParameterType.RequestBody);
+            request.AddParameter("Login", Login, ParameterType.RequestBody);
 
             response = client.Execute(request);
 
